@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 
 internal static class LibFlowDesktop
 {
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
+    internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
     private static readonly Dictionary<string, HostWindow> Windows = new Dictionary<string, HostWindow>();
     private static readonly Queue<byte[]> PendingEvents = new Queue<byte[]>();
     private static readonly AutoResetEvent EventAvailable = new AutoResetEvent(false);
@@ -337,7 +337,9 @@ internal static class LibFlowDesktop
 			// Commands arrive on the poll thread but touch forms and the Windows dictionary, so
 			// they are marshalled onto the UI thread; Windows is only safe because every mutation
 			// runs there.
-			try { Dispatcher.BeginInvoke(new Action(delegate { Execute(command); })); }
+			// Mono's BeginInvoke keeps a callback's exception to itself, so it is handed to
+			// Application.ThreadException here, as Windows Forms itself does.
+			try { Dispatcher.BeginInvoke(new Action(delegate { try { Execute(command); } catch (Exception error) { Application.OnThreadException(error); } })); }
 			catch (InvalidOperationException) { }
 		}
 
