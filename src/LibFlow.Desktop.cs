@@ -323,8 +323,9 @@ internal static class LibFlowDesktop
 			// Forces the handle to exist now, so BeginInvoke from the poll thread works before any
 			// window has been created.
 			Dispatcher.CreateControl();
-			// Polling starts inside the constructor, so Context may still be null when the first
-			// command arrives; Poll checks for that and exits.
+			// Polling starts inside the constructor, so Context is set first: Poll exits when it
+			// finds Context null, and no command would ever run.
+			Context = this;
 			Thread thread = new Thread(Poll);
 			thread.IsBackground = true;
 			thread.Name = "LibFlow desktop command loop";
