@@ -17,6 +17,7 @@ public sealed class Backend : IDisposable
 	public readonly BlockingCollection<string> Events = new BlockingCollection<string>();
 	public readonly string Token = Guid.NewGuid().ToString("N");
 	public readonly string Url;
+	public static readonly string HostPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibFlow.Desktop.exe");
 	public Process Host;
 	private readonly HttpListener listener = new HttpListener();
 
@@ -28,14 +29,14 @@ public sealed class Backend : IDisposable
 		free.Stop();
 		listener.Prefixes.Add(Url + "/");
 		listener.Start();
-		new Thread(Serve) { IsBackground = true }.Start();
+		listener.BeginGetContext(Accept, null);
 	}
 
 	public static int Main(string[] args)
 	{
 		using (Backend backend = new Backend())
 		{
-			backend.StartHost(args.Length > 0 ? args[0] : "assets");
+			backend.StartHost(args[0]);
 			new Thread(delegate()
 			{
 				for (string line; (line = Console.ReadLine()) != null; )
@@ -55,20 +56,25 @@ public sealed class Backend : IDisposable
 
 	public void StartHost(string assets)
 	{
-		string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LibFlow.Desktop.exe");
 		string arguments = "--bridge " + Url + " --token " + Token + " --assets \"" + Path.GetFullPath(assets) + "\"";
-		Host = Process.Start(new ProcessStartInfo(host, arguments) { UseShellExecute = false });
+		Host = Process.Start(new ProcessStartInfo(HostPath, arguments) { UseShellExecute = false });
 	}
 
-	private void Serve()
+	private void Accept(IAsyncResult result)
 	{
-		while (true)
+		// Mono's GetContext loses one of two connections that arrive together; BeginGetContext doesn't.
+		HttpListenerContext context;
+		try
 		{
-			HttpListenerContext context;
-			try { context = listener.GetContext(); }
-			catch (Exception) { return; }
-			ThreadPool.QueueUserWorkItem(delegate { Answer(context); });
+			context = listener.EndGetContext(result);
+			listener.BeginGetContext(Accept, null);
 		}
+		catch (Exception)
+		{
+			return;
+		}
+		// A thread a request: a long poll holds its thread for up to 20 s.
+		new Thread(delegate() { Answer(context); }) { IsBackground = true }.Start();
 	}
 
 	private void Answer(HttpListenerContext context)
@@ -84,7 +90,6 @@ public sealed class Backend : IDisposable
 			else if (path == "/rpc") answer = "{\"ok\":true," + body.Substring(1);
 			else context.Response.StatusCode = 404;
 			byte[] bytes = Encoding.UTF8.GetBytes(answer);
-			context.Response.ContentType = "application/json; charset=utf-8";
 			context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 			context.Response.Close();
 		}
