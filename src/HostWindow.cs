@@ -20,11 +20,11 @@ internal sealed class HostWindow : Form
 		this.page = page;
 		Text = title;
 		Controls.Add(view);
-		Size = new Size(Pixels(width), Pixels(height));
+		ResizeLogical(width, height);
 		if (screenX.HasValue && screenY.HasValue)
 		{
 			StartPosition = FormStartPosition.Manual;
-			Location = new Point(Pixels(screenX.Value), Pixels(screenY.Value));
+			MoveLogical(screenX.Value, screenY.Value);
 		}
 	}
 
