@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,7 +11,6 @@ using Xunit;
 // collects the events that the host posts back.
 public class HostTests
 {
-	private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 	private static readonly string Assets = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets");
 
 	[Fact]
@@ -114,9 +112,9 @@ public class HostTests
 		{
 			string before = Path.GetTempFileName(), after = Path.GetTempFileName();
 			Send(backend, "'create','hidden':false", "window_ready");
-			Assert.Equal(before, Send(backend, "'capture','path':" + Json.Serialize(before), "window_captured")["path"]);
+			Assert.Equal(before, Send(backend, "'capture','path':" + LibFlowDesktop.Json.Serialize(before), "window_captured")["path"]);
 			Send(backend, "'script','script':'document.title = 1'");
-			Send(backend, "'capture','path':" + Json.Serialize(after), "window_captured");
+			Send(backend, "'capture','path':" + LibFlowDesktop.Json.Serialize(after), "window_captured");
 			Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, new ArraySegment<byte>(File.ReadAllBytes(after), 0, 4));
 			Assert.NotEqual(File.ReadAllBytes(before), File.ReadAllBytes(after));
 		}
@@ -209,7 +207,7 @@ public class HostTests
 	{
 		for (string line; backend.Events.TryTake(out line, 20000); )
 		{
-			Dictionary<string, object> posted = (Dictionary<string, object>)Json.DeserializeObject(line);
+			Dictionary<string, object> posted = (Dictionary<string, object>)LibFlowDesktop.Json.DeserializeObject(line);
 			if ((string)posted["kind"] == kind) return (Dictionary<string, object>)posted["payload"];
 		}
 		throw new TimeoutException("no " + kind);
